@@ -14,6 +14,12 @@ namespace SurfsharkGuardianNative
         private static void Main(string[] args)
         {
             var app = new GuardianApplication(new GuardianPaths());
+            if (args.Contains("--monitor"))
+            {
+                app.Manager.RunMonitor();
+                return;
+            }
+
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm(app, args.Contains("--autostart")));
