@@ -345,16 +345,19 @@ namespace SurfsharkGuardianNative
 
             // There are three closing paths: a normal close hides to the tray; an approved exit
             // during a running action is cancelled and the approval is reset; otherwise the timer
-            // and tray icon are torn down and the manager is told the GUI is exiting.
+            // and tray icon are torn down and the manager is told the GUI is exiting. Windows
+            // ending the session always takes the last path, so the app never vetoes a log off or
+            // shutdown.
             FormClosing += (s, e) =>
             {
-                if (!allowRealClose)
+                bool sessionEnding = e.CloseReason == CloseReason.WindowsShutDown;
+                if (!allowRealClose && !sessionEnding)
                 {
                     e.Cancel = true;
                     Hide();
                     ShowTrayBalloonOnce();
                 }
-                else if (IsBusy())
+                else if (IsBusy() && !sessionEnding)
                 {
                     e.Cancel = true;
                     exitingFromTray = false;
@@ -398,6 +401,10 @@ namespace SurfsharkGuardianNative
 
         private void QueueInitialLoad()
         {
+            // The refresh timer starts with the first load, whether or not that load succeeds.
+            // Its first tick comes 8 seconds later, and a tick that finds the first load still
+            // holding the busy slot is skipped, so periodic refreshes never race the initial load.
+            refreshTimer.Start();
             QueueManagerAction(T("CheckingStatus"), true, true, true, true,
                 () =>
                 {
@@ -405,9 +412,6 @@ namespace SurfsharkGuardianNative
                 },
                 status =>
                 {
-                    // The refresh timer starts only after the first load succeeds, so periodic
-                    // refreshes never race the initial load.
-                    refreshTimer.Start();
                     // The window starts hidden only when setup is complete. Until then it stays
                     // visible even when launched from autostart or set to start minimized.
                     if ((startedFromAutostart || status.GuiStartMinimized) && status.SetupCompleted)
@@ -1156,18 +1160,20 @@ namespace SurfsharkGuardianNative
 
         /// <summary>
         /// The timer is stopped first so that no new refresh claims the busy slot while the exit
-        /// waits.
+        /// waits. When the exit is blocked, the timer starts again. A user action that still waits
+        /// for the busy slot blocks the exit too, so it is not dropped by the close.
         /// </summary>
         private void RequestExitFromTray()
         {
             refreshTimer.Stop();
-            if (IsExitBlocked())
+            if (IsExitBlocked() || HasPendingUserAction())
             {
                 MessageBox.Show(
                     T("ExitBlocked"),
                     "VPN Guardian",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
+                refreshTimer.Start();
                 return;
             }
 
