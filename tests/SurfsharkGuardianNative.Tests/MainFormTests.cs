@@ -17,7 +17,7 @@ namespace SurfsharkGuardianNative.Tests
             using (var machine = new TestMachine())
             {
                 var form = Start(machine);
-                WaitFor(() => !OnUi(form, () => Field<Label>(form, "statusProtection").Text.EndsWith("...")));
+                WaitForFirstLoad(form);
                 OnUi(form, () => Field<CheckBox>(form, "advancedViewCheck").Checked = true);
                 WaitForIdle(form);
                 Assert.True((bool)machine.StoredSettings()["ShowAdvancedView"]);
@@ -31,7 +31,7 @@ namespace SurfsharkGuardianNative.Tests
             using (var machine = new TestMachine())
             {
                 var form = Start(machine);
-                WaitFor(() => !OnUi(form, () => Field<Label>(form, "statusProtection").Text.EndsWith("...")));
+                WaitForFirstLoad(form);
 
                 var userClosing = new FormClosingEventArgs(CloseReason.UserClosing, false);
                 var sessionEnding = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
@@ -52,7 +52,7 @@ namespace SurfsharkGuardianNative.Tests
             {
                 machine.Connect("Ethernet|192.168.1.20|default");
                 var form = Start(machine);
-                WaitFor(() => !OnUi(form, () => Field<Label>(form, "statusProtection").Text.EndsWith("...")));
+                WaitForFirstLoad(form);
 
                 form.BeginInvoke((MethodInvoker)delegate
                 {
@@ -136,6 +136,11 @@ namespace SurfsharkGuardianNative.Tests
             WaitFor(() => form.IsDisposed);
             GC.Collect();
             GC.WaitForPendingFinalizers();
+        }
+
+        private static void WaitForFirstLoad(MainForm form)
+        {
+            WaitFor(() => !OnUi(form, () => Field<Label>(form, "statusProtection").Text.EndsWith("...")));
         }
 
         /// <summary>
